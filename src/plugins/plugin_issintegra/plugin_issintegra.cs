@@ -16,7 +16,7 @@ namespace plugins
     {
         const string VERSAONOVA = "5";
         const string VERSAO = "v5 10/07/2025";
-        const string NAMESPACE = "http:/www.abrasf.org.br/nfse.xsd";
+        const string NAMESPACE = "http://www.abrasf.org.br/nfse.xsd";
         const string CABECALHO = "<cabecalho versao=\"1.00\"><versaoDados>1.00</versaoDados></cabecalho>";
         private string protocolo;
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
 using exemplo;
 using nfsecomum;
@@ -14,6 +15,7 @@ namespace tests
     {
         public readonly string Url;
         public readonly IPluginSolucao Plugin = new plugins.plugin_issintegra();
+        public readonly X509Certificate2 Certificado = PartesTestes.Certificado();
         public readonly string RespostaLote;
 
         public Ambiente()
@@ -33,7 +35,7 @@ namespace tests
 
         public string Executa(string operacao, object envio)
         {
-            return Programa.Executa(Plugin, operacao, envio, Url, PartesTestes.Certificado());
+            return Programa.Executa(Plugin, operacao, envio, Url, Certificado);
         }
 
         public string Posta(string operacao, string pedido)

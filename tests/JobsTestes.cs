@@ -97,7 +97,7 @@ namespace tests
             BeltaroConsultarLoteRpsEnvio desconhecido = (BeltaroConsultarLoteRpsEnvio)ambiente.Envio("ConsultarLoteRps");
             desconhecido.ConsultarLoteRpsEnvio.Protocolo = "999";
             resposta = ambiente.Executa("ConsultarLoteRps", desconhecido);
-            Assert.Contains("<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E04</Codigo>", resposta);
+            Assert.Contains("<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E04</Codigo><Mensagem>Lote não encontrado", resposta);
         }
 
         [Fact]
@@ -137,7 +137,7 @@ namespace tests
             Assert.Contains("<DataHora>" + DateTime.Now.ToString("yyyy-MM-dd"), resposta);
 
             resposta = ambiente.Executa("CancelarNfse", envio);
-            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E07</Codigo>", resposta);
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E07</Codigo><Mensagem>NFS-e já cancelada.</Mensagem>", resposta);
         }
 
         [Fact]

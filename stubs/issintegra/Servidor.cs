@@ -120,7 +120,7 @@ namespace issintegra
         {
             List<Nota> lote;
             if (!lotes.TryGetValue((string)pedido.Element(ns + "Protocolo"), out lote) || lote[0].Cnpj != Cnpj(pedido))
-                return Erro("ConsultarLoteRpsResposta", "E04", "Lote não encontrado para o protocolo e o prestador informados.", "Confira o protocolo e o CNPJ do prestador.");
+                return Erro("ConsultarLoteRpsResposta", "E04", "Lote não encontrado para o protocolo e o prestador informados.", null);
             return Resposta("ConsultarLoteRpsResposta", new XElement(ns + "ListaNfse", lote.Select(CompNfse)));
         }
 
@@ -147,7 +147,7 @@ namespace issintegra
             if (!AssinaturaValida(pedido))
                 return Erro("CancelarNfseResposta", "E01", "Assinatura do pedido de cancelamento inválida.", "Assine o InfPedidoCancelamento com o certificado do prestador.");
             if (nota == null || nota.Cancelada)
-                return Erro("CancelarNfseResposta", "E07", nota == null ? "NFS-e não encontrada." : "NFS-e já cancelada.", "Confira o número da NFS-e e o CNPJ do prestador.");
+                return Erro("CancelarNfseResposta", "E07", nota == null ? "NFS-e não encontrada." : "NFS-e já cancelada.", nota == null ? "Confira o número da NFS-e e o CNPJ do prestador." : null);
 
             nota.Cancelada = true;
             XElement prestador = nota.InfRps.Element(ns + "Prestador");
@@ -218,7 +218,7 @@ namespace issintegra
 
         private static XElement Mensagem(string codigo, string mensagem, string correcao)
         {
-            return new XElement(ns + "MensagemRetorno", new XElement(ns + "Codigo", codigo), new XElement(ns + "Mensagem", mensagem), new XElement(ns + "Correcao", correcao));
+            return new XElement(ns + "MensagemRetorno", new XElement(ns + "Codigo", codigo), new XElement(ns + "Mensagem", mensagem), correcao == null ? null : new XElement(ns + "Correcao", correcao));
         }
 
         private static XElement Erro(string resposta, string codigo, string mensagem, string correcao)

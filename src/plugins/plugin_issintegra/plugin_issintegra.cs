@@ -177,7 +177,7 @@ namespace plugins
                         {
                             mensagem += "<MensagemRetorno><Codigo>" + nodo.ChildNodes.Item(0).InnerText +
                                 "</Codigo><Mensagem>" + nodo.ChildNodes.Item(1).InnerText +
-                                "</Mensagem><Correcao>" + nodo.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                                "</Mensagem><Correcao>" + nodo.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                         }
                     }
 
@@ -464,7 +464,7 @@ namespace plugins
                     {
                         ret += "<MensagemRetorno><Codigo>" + n.ChildNodes.Item(0).InnerText +
                             "</Codigo><Mensagem>" + n.ChildNodes.Item(1).InnerText +
-                            "</Mensagem><Correcao>" + n.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                            "</Mensagem><Correcao>" + n.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                     }
 
                     resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + ret +

@@ -44,7 +44,7 @@ namespace plugins
 
         public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_issintegra BeltaroEnviarLoteRps v5 10/07/2025");
+            Log.WriteLine("plugin_issintegra BeltaroEnviarLoteRps " + VERSAO);
 
             // Converte o envio em uma estrutura compatível com o padrão
             nfse_issintegra.EnviarLoteRpsEnvio nota = ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio);
@@ -102,7 +102,7 @@ namespace plugins
 
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
-            Log.WriteLine("plugin_issintegra BeltaroEnviarLoteRpsSincrono v5 10/07/2025");
+            Log.WriteLine("plugin_issintegra BeltaroEnviarLoteRpsSincrono " + VERSAO);
 
             // Método não implementado - Operação não suportada
             Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
@@ -110,7 +110,7 @@ namespace plugins
 
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_issintegra BeltaroConsultarLoteRps v5 10/07/2025");
+            Log.WriteLine("plugin_issintegra BeltaroConsultarLoteRps " + VERSAO);
 
             // Converte para estrutura do provedor
             nfse_issintegra.ConsultarLoteRpsEnvio nota = ConverteConsultarLoteRpsEnvio(envio.ConsultarLoteRpsEnvio);
@@ -199,7 +199,7 @@ namespace plugins
 
         public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_issintegra BeltaroConsultarNfseRps v5 10/07/2025");
+            Log.WriteLine("plugin_issintegra BeltaroConsultarNfseRps " + VERSAO);
 
             // Converte para estrutura do provedor
             nfse_issintegra.ConsultarNfseRpsEnvio nota = ConverteConsultarNfseRpsEnvio(envio.ConsultarNfseRpsEnvio);
@@ -292,7 +292,7 @@ namespace plugins
 
         public void BeltaroConsultarNfse(BeltaroConsultarNfseEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_issintegra BeltaroConsultarNfse v5 10/07/2025");
+            Log.WriteLine("plugin_issintegra BeltaroConsultarNfse " + VERSAO);
 
             // Converte para estrutura do provedor
             nfse_issintegra.ConsultarNfseEnvio nota = ConverteConsultarNfseEnvio(envio.ConsultarNfseFaixaEnvio);
@@ -326,7 +326,7 @@ namespace plugins
                 XmlNodeList Serie = doc2.GetElementsByTagName("Serie", "*");
                 // Adiciona o namespace ao XmlNamespaceManager
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-                nsmgr.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
+                nsmgr.AddNamespace("ns", NAMESPACE);
 
                 XmlNode identificacaoRpsNumero = doc.SelectSingleNode("//ns:IdentificacaoRps/ns:Numero", nsmgr);
                 if (CompNfse.Count > 0 && CompNfse != null && CompNfse[0].InnerText != "")
@@ -384,7 +384,7 @@ namespace plugins
 
         public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_issintegra BeltaroCancelarNfse v5 10/07/2025");
+            Log.WriteLine("plugin_issintegra BeltaroCancelarNfse " + VERSAO);
 
             // Converte para estrutura do provedor
             nfse_issintegra.CancelarNfseEnvio nota = ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio);

@@ -163,7 +163,7 @@ namespace plugins
                 {
                     string mensagem = "";
                     XmlNodeList responsetemp = doc2.GetElementsByTagName("MensagemRetorno", "*");
-                    String situacao = "";
+                    string situacao = "";
                     if (responsetemp.Count == 0)
                     {
                         situacao = "2";
@@ -172,7 +172,6 @@ namespace plugins
                     else
                     {
                         situacao = "3";
-                        mensagem = "";
                         foreach (XmlNode nodo in responsetemp)
                         {
                             mensagem += "<MensagemRetorno><Codigo>" + nodo.ChildNodes.Item(0).InnerText +
@@ -226,14 +225,11 @@ namespace plugins
             {
                 doc.LoadXml(ret);
 
-                XmlNodeList DataEmissao = doc.GetElementsByTagName("DataEmissao", "*");
                 XmlNodeList DataEmissaoNFSe = doc.GetElementsByTagName("DataEmissao", "*");
                 XmlNodeList Numero = doc.GetElementsByTagName("Numero", "*");
                 XmlNodeList Serie = doc.GetElementsByTagName("Serie", "*");
                 XmlNodeList CodigoVerificacao = doc.GetElementsByTagName("CodigoVerificacao", "*");
-                XmlNodeList OptanteSimplesNacional = doc.GetElementsByTagName("OptanteSimplesNacional", "*");
                 string mensagem = "";
-                XmlNodeList numerorps = doc.GetElementsByTagName("IdentificacaoRps", "*");
 
                 if (Numero != null && Numero.Count > 0)
                 {
@@ -253,7 +249,7 @@ namespace plugins
                 }
                 else
                 {
-                    if ((Numero == null || Numero.Count == 0))
+                    if (Numero == null || Numero.Count == 0)
                     {
                         XmlNodeList response = doc.GetElementsByTagName("MensagemRetorno", "*");
                         if (response.Count == 0)
@@ -262,7 +258,6 @@ namespace plugins
                         }
                         XmlNodeList codigo = doc.GetElementsByTagName("Codigo", "*");
                         XmlNodeList menssagem = doc.GetElementsByTagName("Mensagem", "*");
-                        XmlNodeList correcao = doc.GetElementsByTagName("correcao", "*");
                         for (int i = 0; i < codigo.Count; i++)
                         {
                             mensagem += "<MensagemRetorno><Codigo>" + codigo[i].InnerText +
@@ -577,7 +572,7 @@ namespace plugins
                 {
                     valoresDest.BaseCalculo -= valoresOrig.DescontoIncondicionado;
                 }
-                valoresDest.Aliquota = Decimal.Parse(((valoresOrig.Aliquota / 100)).ToString("N6"));
+                valoresDest.Aliquota = Decimal.Parse((valoresOrig.Aliquota / 100).ToString("N6"));
                 valoresDest.AliquotaSpecified = valoresOrig.AliquotaSpecified;
                 if (servicoOrig.IssRetido == 1)
                 {
@@ -1037,7 +1032,7 @@ namespace plugins
                 inf.Tomador = new nfsetipos.tcDadosTomador();
                 inf.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
                 inf.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                inf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = ((nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_issintegra.ItemChoiceType.Cnpj) ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf);
+                inf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_issintegra.ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
                 inf.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.Item;
                 inf.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.TomadorServico.IdentificacaoTomador.InscricaoMunicipal;
                 inf.Tomador.RazaoSocial = nfseOrig.TomadorServico.RazaoSocial;
@@ -1067,7 +1062,7 @@ namespace plugins
                 inf.Intermediario = new nfsetipos.tcDadosIntermediario();
                 inf.Intermediario.IdentificacaoIntermediario = new nfsetipos.tcIdentificacaoIntermediario();
                 inf.Intermediario.IdentificacaoIntermediario.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                inf.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = ((nfseOrig.IntermediarioServico.CpfCnpj.ItemElementName == nfse_issintegra.ItemChoiceType.Cnpj) ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf);
+                inf.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = nfseOrig.IntermediarioServico.CpfCnpj.ItemElementName == nfse_issintegra.ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
                 inf.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item = nfseOrig.IntermediarioServico.CpfCnpj.Item;
                 inf.Intermediario.IdentificacaoIntermediario.InscricaoMunicipal = nfseOrig.IntermediarioServico.InscricaoMunicipal;
                 inf.Intermediario.RazaoSocial = nfseOrig.IntermediarioServico.RazaoSocial;
@@ -1160,8 +1155,7 @@ namespace plugins
 
             webrequest.Method = "POST";
             webrequest.ContentType = @"text/xml;charset=UTF-8";
-            string action = operacao;
-            webrequest.Headers.Add("SOAPAction", action);
+            webrequest.Headers.Add("SOAPAction", operacao);
             UTF8Encoding encoding = new UTF8Encoding();
             byte[] bytes = encoding.GetBytes(soap);
             webrequest.ContentLength = bytes.Length;
